@@ -54,10 +54,10 @@ namespace Updater
                         proc.Kill();
                         proc.WaitForExit();
                     }
-                    catch { }
+                    catch { if (!proc.WaitForExit(1500)) throw; }
                 }
             }
-            catch { }
+            catch (InvalidOperationException) { }
         }
 
         private static void DeleteOldFiles(string folder)
