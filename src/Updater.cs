@@ -46,8 +46,7 @@ namespace Updater
         {
             try
             {
-                Process[] processes = Process.GetProcessesByName(processName);
-                foreach (Process proc in processes)
+                foreach (Process proc in Process.GetProcessesByName(processName))
                 {
                     try
                     {
@@ -64,8 +63,7 @@ namespace Updater
         {
             try
             {
-                string[] oldFiles = Directory.GetFiles(folder);
-                foreach (string file in oldFiles)
+                foreach (string file in Directory.GetFiles(folder))
                 {
                     string fileName = Path.GetFileName(file).ToLower();
                     if (fileName == "updater.exe")
